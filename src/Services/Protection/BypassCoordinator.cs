@@ -1,0 +1,206 @@
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Tormetec.App.Services;
+using Tormetec.App.Services.Firestore;
+using Tormetec.App.Views;
+
+namespace Tormetec.App.Services.Protection;
+
+/// <summary>
+/// Runs startup bypass detection, keeps the heartbeat and monitor alive while protection is active,
+/// and shows one confirmation dialog per detected bypass.
+/// </summary>
+internal sealed class BypassCoordinator
+{
+    private readonly Application _app;
+    private readonly System.Func<ProtectionSyncService?> _syncProvider;
+    private bool _modalOpen;
+    private bool _liveMonitorsActive;
+
+    public event System.Action? ProtectionDeactivated;
+
+    private readonly HeartbeatService _heartbeat = new();
+    private readonly ProtectionMonitor _monitor = new();
+
+    public BypassCoordinator(Application app, System.Func<ProtectionSyncService?> syncProvider)
+    {
+        _app = app;
+        _syncProvider = syncProvider;
+        _monitor.BypassDetected += OnBypassDetectedFromMonitor;
+    }
+
+    public async Task RunStartupCheckAsync()
+    {
+        // With no active protection session there is nothing to check or monitor.
+        if (ProtectionStateStore.Load().StartedAtUtc == null) return;
+
+        var reason = BypassDetector.CheckOnStartup();
+        if (reason != null)
+        {
+            // Monitors stay stopped here; HandleBypassAsync restarts them only if protection was
+            // reapplied.
+            await HandleBypassAsync(reason.Value).ConfigureAwait(false);
+            return;
+        }
+
+        StartLiveMonitors();
+    }
+
+    public void OnProtectionActivated()
+    {
+        // Re-register the watchdog task in case it was removed.
+        try { WatchdogTaskService.Install(); } catch { /* best-effort */ }
+        StartLiveMonitors();
+    }
+
+    public void OnAppShuttingDown()
+    {
+        StopLiveMonitors();
+        // Order matters: write the clean-shutdown marker before deleting the heartbeat
+        // file so a crash between them still leaves a marker that BypassDetector
+        // accepts as a clean shutdown.
+        CleanShutdownMarker.Write();
+        HeartbeatService.Delete();
+    }
+
+    public void StopLiveMonitors()
+    {
+        // The flag makes Start/Stop idempotent, so repeated activations do not stack timers.
+        if (!_liveMonitorsActive) return;
+        _liveMonitorsActive = false;
+        _monitor.Stop();
+        _heartbeat.Stop();
+    }
+
+    private void StartLiveMonitors()
+    {
+        if (_liveMonitorsActive) return;
+        _liveMonitorsActive = true;
+        // Writes a heartbeat synchronously before the timer's first tick so a crash right after
+        // start still leaves a fresh one.
+        HeartbeatService.WriteNow();
+        _heartbeat.Start();
+        _monitor.Start();
+    }
+
+    private void OnBypassDetectedFromMonitor(BypassReason reason)
+    {
+        _ = _app.Dispatcher.InvokeAsync(async () =>
+        {
+            await HandleBypassAsync(reason).ConfigureAwait(false);
+        });
+    }
+
+    private async Task HandleBypassAsync(BypassReason reason)
+    {
+        // Drops bypass reports that arrive while a dialog is already open, so a burst of monitor
+        // events yields a single modal.
+        if (_modalOpen) return;
+
+        await _app.Dispatcher.InvokeAsync(async () =>
+        {
+            // Set inside the dispatcher callback; the check above runs before marshalling, so two
+            // calls racing from other threads can both pass it.
+            _modalOpen = true;
+            try
+            {
+                // Monitors are stopped first so reapplying protection does not itself trigger
+                // another bypass report.
+                StopLiveMonitors();
+
+                var reapplied = await TryReapplyAsync().ConfigureAwait(true);
+
+                // If any protection layer could not be restored, the session ends rather than
+                // staying falsely marked active.
+                if (!reapplied)
+                {
+                    ApplyTier1Deactivation();
+                }
+
+                var window = new BypassConfirmationWindow(reason);
+                if (_app.MainWindow is { IsVisible: true })
+                {
+                    window.Owner = _app.MainWindow;
+                }
+
+                var result = window.ShowDialog();
+
+                if (result == true && window.ResetConfirmed)
+                {
+                    // The streak is reset only when the user explicitly confirms; closing the
+                    // dialog keeps it.
+                    await StreakManager.ResetStreakAsync(reason, _syncProvider()).ConfigureAwait(false);
+                }
+
+                if (reapplied)
+                {
+                    StartLiveMonitors();
+                }
+            }
+            finally
+            {
+                _modalOpen = false;
+            }
+        });
+    }
+
+    /// <summary>
+    /// True only when autostart, DNS, hosts blocklist and browser DoH policy are all confirmed
+    /// applied afterwards; any exception counts as failure.
+    /// </summary>
+    private async Task<bool> TryReapplyAsync()
+    {
+        try
+        {
+            if (!AutoStartService.IsEnabled())
+            {
+                AutoStartService.Enable();
+            }
+
+            var dnsApplied      = DnsProtectionService.IsApplied();
+            var hostsApplied    = HostsBlocklistService.IsApplied();
+            var browserDoHApplied = BrowserDoHPolicyService.IsApplied();
+
+            if (!dnsApplied || !hostsApplied || !browserDoHApplied)
+            {
+                // Elevation blocks, so it runs off the UI thread; state is re-queried because the
+                // elevated process's result is not returned.
+                await Task.Run(ElevationLauncher.RunApplyProtection).ConfigureAwait(true);
+                dnsApplied        = DnsProtectionService.IsApplied();
+                hostsApplied      = HostsBlocklistService.IsApplied();
+                browserDoHApplied = BrowserDoHPolicyService.IsApplied();
+            }
+
+            return AutoStartService.IsEnabled() && dnsApplied && hostsApplied && browserDoHApplied;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Clearing StartedAtUtc ends the session, so RunStartupCheckAsync skips checks on the next
+    /// launch.
+    /// </summary>
+    private void ApplyTier1Deactivation()
+    {
+        var state = ProtectionStateStore.Load();
+        state.StartedAtUtc = null;
+        ProtectionStateStore.Save(state);
+
+        var sync = _syncProvider();
+        if (sync is not null)
+        {
+            _ = Task.Run(async () =>
+            {
+                // Fire-and-forget: the remote status push must not block the dialog, and its
+                // failure is ignored.
+                try { await sync.PushDesktopInactiveAsync().ConfigureAwait(false); } catch { /* swallowed */ }
+            });
+        }
+
+        try { ProtectionDeactivated?.Invoke(); } catch { /* swallowed */ }
+    }
+}

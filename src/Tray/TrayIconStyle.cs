@@ -1,0 +1,15 @@
+namespace Tormetec.App.Tray;
+
+/// <summary>
+/// User-selectable tray icon variants. Surfaced in the Settings panel.
+/// </summary>
+internal enum TrayIconStyle
+{
+    /// <summary>
+    /// Emoji pairs with the emoji picker and the custom-entry texts in Strings.
+    /// </summary>
+    Default,
+    White,
+    Gold,
+    Emoji,
+}
