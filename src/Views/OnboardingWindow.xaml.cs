@@ -8,6 +8,7 @@ using Tormetec.App.Services.Auth;
 using Tormetec.App.Services.Firestore;
 using Tormetec.App.Services.Protection;
 using Tormetec.App.Tray;
+using Tormetec.App.Views.Components;
 
 namespace Tormetec.App.Views;
 
@@ -80,10 +81,10 @@ public partial class OnboardingWindow : Window
             var state = ProtectionStateStore.Load();
             _state.StartedAtUtc = state.StartedAtUtc;
 
-            _autoStartBadge.SetState(AutoStartService.IsEnabled() ? BadgeState.Active : BadgeState.Idle);
+            _autoStartBadge.SetState(AutoStartService.IsEnabled() ? BadgeState.Active : BadgeState.Pending);
             var networkActive = DnsProtectionService.IsApplied() && BrowserDoHPolicyService.IsApplied();
-            _networkBadge.SetState(networkActive ? BadgeState.Active : BadgeState.Idle);
-            _hostsBadge.SetState(HostsBlocklistService.IsApplied() ? BadgeState.Active : BadgeState.Idle);
+            _networkBadge.SetState(networkActive ? BadgeState.Active : BadgeState.Pending);
+            _hostsBadge.SetState(HostsBlocklistService.IsApplied() ? BadgeState.Active : BadgeState.Pending);
 
             // Always returns to onboarding here, even if the fresh checks still report every step
             // active.
@@ -148,9 +149,9 @@ public partial class OnboardingWindow : Window
         var networkActive = DnsProtectionService.IsApplied() && BrowserDoHPolicyService.IsApplied();
         var hostsActive = HostsBlocklistService.IsApplied();
 
-        _autoStartBadge.SetState(autoStartActive ? BadgeState.Active : BadgeState.Idle);
-        _networkBadge.SetState(networkActive ? BadgeState.Active : BadgeState.Idle);
-        _hostsBadge.SetState(hostsActive ? BadgeState.Active : BadgeState.Idle);
+        _autoStartBadge.SetState(autoStartActive ? BadgeState.Active : BadgeState.Pending);
+        _networkBadge.SetState(networkActive ? BadgeState.Active : BadgeState.Pending);
+        _hostsBadge.SetState(hostsActive ? BadgeState.Active : BadgeState.Pending);
 
         if (autoStartActive && networkActive && hostsActive)
         {
@@ -313,7 +314,7 @@ public partial class OnboardingWindow : Window
     {
         var style = UserSettingsStore.GetTrayIconStyle();
 
-        RowPreviewDefault.Visibility = style == TrayIconStyle.Current ? Visibility.Visible : Visibility.Collapsed;
+        RowPreviewDefault.Visibility = style == TrayIconStyle.Default ? Visibility.Visible : Visibility.Collapsed;
         RowPreviewWhite.Visibility = style == TrayIconStyle.White ? Visibility.Visible : Visibility.Collapsed;
         RowPreviewGold.Visibility = style == TrayIconStyle.Gold ? Visibility.Visible : Visibility.Collapsed;
         RowPreviewEmoji.Visibility = style == TrayIconStyle.Emoji ? Visibility.Visible : Visibility.Collapsed;
@@ -383,7 +384,7 @@ public partial class OnboardingWindow : Window
             {
                 _autoStartBadge.SetState(BadgeState.Working);
                 var ok = await Task.Run(AutoStartService.Enable);
-                _autoStartBadge.SetState(ok ? BadgeState.Active : BadgeState.Error);
+                _autoStartBadge.SetState(ok ? BadgeState.Active : BadgeState.Failed);
             }
 
             if (_networkBadge.State != BadgeState.Active || _hostsBadge.State != BadgeState.Active)
@@ -407,10 +408,10 @@ public partial class OnboardingWindow : Window
                 // active.
                 var applied = result.NetworkApplied && result.BrowserDoHApplied
                               || (DnsProtectionService.IsApplied() && BrowserDoHPolicyService.IsApplied());
-                _networkBadge.SetState(applied ? BadgeState.Active : BadgeState.Error);
+                _networkBadge.SetState(applied ? BadgeState.Active : BadgeState.Failed);
 
                 _hostsBadge.SetState(result.HostsApplied || HostsBlocklistService.IsApplied()
-                    ? BadgeState.Active : BadgeState.Error);
+                    ? BadgeState.Active : BadgeState.Failed);
 
                 // A failed elevation with no message leaves ErrorText hidden; the red badges are
                 // then the only sign of failure.

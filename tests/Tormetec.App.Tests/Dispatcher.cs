@@ -1,0 +1,1 @@
+namespace System.Windows.Threading { internal sealed class Dispatcher { } }
