@@ -27,10 +27,8 @@ internal static class AutoStartService
     {
         try
         {
-            var exe = Environment.ProcessPath
-                ?? throw new InvalidOperationException("Cannot resolve own exe path.");
             using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true);
-            key.SetValue(ValueName, $"\"{exe}\"", RegistryValueKind.String);
+            key.SetValue(ValueName, Command(), RegistryValueKind.String);
             return true;
         }
         catch
@@ -38,6 +36,10 @@ internal static class AutoStartService
             return false;
         }
     }
+
+    /// <summary>The quoted path of this exe, as the Run value holds it.</summary>
+    private static string Command() =>
+        $"\"{Environment.ProcessPath ?? throw new InvalidOperationException("Cannot resolve own exe path.")}\"";
 
     /// <summary>
     /// Rewrites an existing entry that points at another path; a missing entry stays missing.
@@ -48,7 +50,7 @@ internal static class AutoStartService
         {
             using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
             if (key?.GetValue(ValueName) is string current
-                && !string.Equals(current, $"\"{Environment.ProcessPath}\"", StringComparison.OrdinalIgnoreCase))
+                && !string.Equals(current, Command(), StringComparison.OrdinalIgnoreCase))
             {
                 Enable();
             }

@@ -62,8 +62,7 @@ internal sealed class TrayIcon : IDisposable
         var info = System.Windows.Application.GetResourceStream(new Uri($"pack://application:,,,/Assets/{fileName}"))
             ?? throw new FileNotFoundException(fileName);
         using var stream = info.Stream;
-        using var source = new Bitmap(stream);
-        return new Bitmap(source, IconSize, IconSize);
+        return ScaledToIcon(stream);
     }
 
     /// <summary>The bundled image of the emoji where there is one, else the character drawn.</summary>
@@ -75,8 +74,8 @@ internal sealed class TrayIcon : IDisposable
             encoder.Frames.Add(BitmapFrame.Create(image));
             using var stream = new MemoryStream();
             encoder.Save(stream);
-            using var source = new Bitmap(stream);
-            return new Bitmap(source, IconSize, IconSize);
+            stream.Position = 0;
+            return ScaledToIcon(stream);
         }
 
         var bitmap = new Bitmap(IconSize, IconSize);
@@ -86,6 +85,12 @@ internal sealed class TrayIcon : IDisposable
         graphics.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
         graphics.DrawString(emoji, font, Brushes.Black, new RectangleF(0, 0, IconSize, IconSize), format);
         return bitmap;
+    }
+
+    private static Bitmap ScaledToIcon(Stream image)
+    {
+        using var source = new Bitmap(image);
+        return new Bitmap(source, IconSize, IconSize);
     }
 
     /// <summary>An icon made from GetHicon does not own its handle, so the handle is destroyed here.</summary>
