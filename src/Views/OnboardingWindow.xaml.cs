@@ -476,12 +476,14 @@ public partial class OnboardingWindow : Window
             if (Sync is not null)
             {
                 // Marks this device inactive before signing out, while the session needed for that
-                // write still exists.
-                await Sync.PushDesktopInactiveAsync();
+                // write still exists; best-effort, so offline or refused the sign-out still goes on.
+                try { await Sync.PushDesktopInactiveAsync(); }
+                catch { /* best-effort */ }
             }
 
             await Auth.SignOutAsync();
         }
+        catch { /* an async void handler must not throw into the dispatcher; the button is re-enabled */ }
         finally
         {
             SignOutButton.IsEnabled = true;

@@ -152,14 +152,17 @@ namespace Tormetec.App.Views
             SignOutButton.IsEnabled = false;
             try
             {
-                // The inactive push runs before sign-out, presumably while the session still
-                // authorizes the write; if it throws, sign-out is skipped and the button is
-                // re-enabled by finally.
+                // The inactive push runs before sign-out, while the session still authorizes the
+                // write; it is best-effort, so offline or refused the sign-out still goes on.
                 if (Sync != null)
-                    await Sync.PushDesktopInactiveAsync().ConfigureAwait(true);
+                {
+                    try { await Sync.PushDesktopInactiveAsync().ConfigureAwait(true); }
+                    catch { /* best-effort */ }
+                }
 
                 await Auth.SignOutAsync().ConfigureAwait(true);
             }
+            catch { /* an async void handler must not throw into the dispatcher; the button is re-enabled */ }
             finally
             {
                 SignOutButton.IsEnabled = true;

@@ -13,10 +13,10 @@ internal sealed class SingleInstance : IDisposable
 {
     /// <summary>
     /// The "Local\" prefix scopes the mutex to the current session, so each signed-in user gets
-    /// their own primary instance.
+    /// their own primary instance; the pipe name carries the session id for the same scope.
     /// </summary>
     private const string MutexName = "Local\\Tormetec.SingleInstance";
-    private const string PipeName = "Tormetec.UrlPipe";
+    private static readonly string PipeName = $"Tormetec.UrlPipe.{System.Diagnostics.Process.GetCurrentProcess().SessionId}";
 
     private readonly Mutex _mutex;
     private readonly bool _isFirst;

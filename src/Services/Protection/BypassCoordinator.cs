@@ -94,15 +94,14 @@ internal sealed class BypassCoordinator
 
     private async Task HandleBypassAsync(BypassReason reason)
     {
-        // Drops bypass reports that arrive while a dialog is already open, so a burst of monitor
-        // events yields a single modal.
+        // Drops bypass reports that arrive while a dialog is already open or queued, so a burst of
+        // monitor events yields a single modal; the flag is set with the check, before marshalling.
         if (_modalOpen) return;
+        _modalOpen = true;
 
-        await _app.Dispatcher.InvokeAsync(async () =>
+        // The callback's own Task is awaited too, so callers see the dialog's completion and faults.
+        await await _app.Dispatcher.InvokeAsync(async () =>
         {
-            // Set inside the dispatcher callback; the check above runs before marshalling, so two
-            // calls racing from other threads can both pass it.
-            _modalOpen = true;
             try
             {
                 // Monitors are stopped first so reapplying protection does not itself trigger
@@ -130,7 +129,9 @@ internal sealed class BypassCoordinator
                 {
                     // The streak is reset only when the user explicitly confirms; closing the
                     // dialog keeps it.
-                    await StreakManager.ResetStreakAsync(reason, _syncProvider()).ConfigureAwait(false);
+                    // Offline, the cloud write fails after the local reset; the monitors still restart.
+                    try { await StreakManager.ResetStreakAsync(reason, _syncProvider()).ConfigureAwait(true); }
+                    catch { /* the local reset stands */ }
                 }
 
                 if (reapplied)
