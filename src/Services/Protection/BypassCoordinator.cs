@@ -114,7 +114,7 @@ internal sealed class BypassCoordinator
                 // staying falsely marked active.
                 if (!reapplied)
                 {
-                    ApplyTier1Deactivation();
+                    DeactivateProtection();
                 }
 
                 var window = new BypassConfirmationWindow(reason);
@@ -185,7 +185,7 @@ internal sealed class BypassCoordinator
     /// Clearing StartedAtUtc ends the session, so RunStartupCheckAsync skips checks on the next
     /// launch.
     /// </summary>
-    private void ApplyTier1Deactivation()
+    private void DeactivateProtection()
     {
         var state = ProtectionStateStore.Load();
         state.StartedAtUtc = null;
