@@ -381,7 +381,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// "Buscar atualizações…" tray entry. Checks for an update on demand and always asks for
+    /// "Verificar atualizações" tray entry. Checks for an update on demand and always asks for
     /// confirmation before applying it. A second click while a check is in flight is ignored.
     /// </summary>
     private async System.Threading.Tasks.Task HandleCheckForUpdatesAsync()

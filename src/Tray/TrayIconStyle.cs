@@ -5,11 +5,11 @@ namespace Tormetec.App.Tray;
 /// </summary>
 internal enum TrayIconStyle
 {
-    /// <summary>
-    /// Emoji pairs with the emoji picker and the custom-entry texts in Strings.
-    /// </summary>
     Default,
     White,
     Gold,
+    /// <summary>
+    /// Emoji pairs with the emoji picker and the custom-entry texts in Strings.
+    /// </summary>
     Emoji,
 }

@@ -5,12 +5,12 @@ namespace Tormetec.App.Views;
 /// </summary>
 public enum BadgeState
 {
+    Pending,
+    Active,
+    Failed,
     /// <summary>
     /// Working sits between Pending and the final Active or Failed while a permission is being
     /// applied.
     /// </summary>
-    Pending,
-    Active,
-    Failed,
     Working,
 }

@@ -194,9 +194,9 @@ public partial class OnboardingWindow : Window
         else
         {
             StreakValueText.Text = "Sem registro";
-            // Day bar oculta — sem âncora fiel, melhor não desenhar do que
-            // estourar 24h de progresso. Volta quando o initial sync do
-            // backend chegar.
+            // Day bar hidden — without a trustworthy anchor it is better not to
+            // draw it than to overrun 24h of progress. It comes back when the
+            // backend's initial sync arrives.
             StreakDayProgressTrack.Visibility = Visibility.Collapsed;
             return;
         }
@@ -268,8 +268,8 @@ public partial class OnboardingWindow : Window
             return;
         }
         // Membership state doesn't gate this button — apply
-        // pode rodar antes do primeiro sync terminar.
-        // SignOutButton continua sempre clicável independente disto.
+        // may run before the first sync finishes.
+        // SignOutButton always stays clickable regardless of this.
         EnableButton.IsEnabled = true;
         HeaderSubtitle.Text =
             "Para proteger este computador, o Tormetec precisa de algumas permissões. Tudo é aplicado de uma só vez.";

@@ -7,8 +7,8 @@ using System.Windows.Media.Animation;
 namespace Tormetec.App.Views;
 
 /// <summary>
-/// Working 状态使用的进度环：#40E16A2A 描边 +
-/// #E16A2A arc，经 `RotateTransform` 驱动无限循环。
+/// Spinner of the Working state: a #40E16A2A track and an #E16A2A arc,
+/// turned forever by a `RotateTransform`.
 /// </summary>
 public sealed class ProgressRing : ContentControl
 {

@@ -16,8 +16,7 @@ namespace Tormetec.App.Views.Components
         private readonly TextBlock _label;
         private readonly Ellipse _dot;
         /// <summary>
-        /// ProgressRing is not a built-in WPF control; it comes from the project's own types or an
-        /// imported library.
+        /// The project's own spinner (Views/ProgressRing.cs); WPF has no built-in ProgressRing.
         /// </summary>
         private readonly ProgressRing _ring;
         /// <summary>
