@@ -169,7 +169,7 @@ public partial class App : System.Windows.Application
         if (!string.IsNullOrEmpty(openedFromUrl))
         {
             // Fire-and-forget. It runs synchronously on the dispatcher until its first await.
-            var ignored = HandleAuthCallbackAsync(openedFromUrl);
+            _ = HandleAuthCallbackAsync(openedFromUrl);
         }
     }
 
@@ -304,7 +304,7 @@ public partial class App : System.Windows.Application
     private void ShowPremiumRequired()
     {
         SetTrayVisible(visible: false);
-        SwapWindow(new PremiumRequiredWindow { });
+        SwapWindow(new PremiumRequiredWindow());
     }
 
     /// <summary>

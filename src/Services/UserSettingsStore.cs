@@ -40,8 +40,7 @@ internal static class UserSettingsStore
     {
         // Skipping an unchanged value avoids a registry write and a spurious TrayIconStyleChanged
         // event.
-        var current = GetTrayIconStyle();
-        if (current == style) return;
+        if (GetTrayIconStyle() == style) return;
 
         try
         {

@@ -78,8 +78,7 @@ public partial class OnboardingWindow : Window
         {
             // Reloads from the store so the cached _state picks up the start instant as the bypass
             // left it, rather than the one loaded at construction.
-            var state = ProtectionStateStore.Load();
-            _state.StartedAtUtc = state.StartedAtUtc;
+            _state.StartedAtUtc = ProtectionStateStore.Load().StartedAtUtc;
 
             _autoStartBadge.SetState(AutoStartService.IsEnabled() ? BadgeState.Active : BadgeState.Pending);
             var networkActive = DnsProtectionService.IsApplied() && BrowserDoHPolicyService.IsApplied();
@@ -201,8 +200,7 @@ public partial class OnboardingWindow : Window
             return;
         }
 
-        var now = DateTime.UtcNow;
-        var delta = now - startedAt;
+        var delta = DateTime.UtcNow - startedAt;
         // Clock skew can make started_at appear ahead of now; clamp so we never show negatives.
         if (delta < TimeSpan.Zero)
         {

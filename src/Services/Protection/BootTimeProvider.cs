@@ -18,8 +18,7 @@ internal static class BootTimeProvider
         // TickCount64 is a 64-bit millisecond counter, so it does not roll over in practice.
         var uptime = TimeSpan.FromMilliseconds(Environment.TickCount64);
         // Example: UtcNow 12:00:00 with 3,600,000 ms uptime gives a boot time of 11:00:00.
-        var boot = DateTime.UtcNow - uptime;
-        return boot;
+        return DateTime.UtcNow - uptime;
     }
 
     public static TimeSpan GetUptime()
