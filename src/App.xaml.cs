@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Linq;
 using System.Windows;
 using Tormetec.App.Services;
@@ -60,7 +59,7 @@ public partial class App : System.Windows.Application
         {
             // The worker's return value becomes the process exit code, so the parent that started
             // the elevated process can read the result.
-            var code = Services.ElevatedWorker.Run();
+            var code = ElevatedWorker.Run();
             // Marked as shutting down before Shutdown so that anything reading IsShuttingDown
             // treats this exit as deliberate.
             IsShuttingDown = true;
@@ -128,7 +127,7 @@ public partial class App : System.Windows.Application
         Suggestions = new UserSuggestionService(Auth, bridge);
 
         // Kick off InitializeAsync eagerly, off the dispatcher so startup isn't blocked.
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try { await bridge.InitializeAsync().ConfigureAwait(false); }
             catch { /* best-effort */ }
@@ -154,7 +153,7 @@ public partial class App : System.Windows.Application
             EvaluateGateAndShow();
 
             // Refresh the id token and finish the signed-in setup off the dispatcher.
-            _ = System.Threading.Tasks.Task.Run(InitialiseSignedInBackgroundAsync);
+            _ = Task.Run(InitialiseSignedInBackgroundAsync);
         }
         else
         {
@@ -177,7 +176,7 @@ public partial class App : System.Windows.Application
     /// Called once Auth has a valid session. Refreshes the id token, then writes the
     /// <c>users/{uid}</c> seed document and runs the bypass startup check.
     /// </summary>
-    private async System.Threading.Tasks.Task InitialiseSignedInBackgroundAsync()
+    private async Task InitialiseSignedInBackgroundAsync()
     {
         try
         {
@@ -202,7 +201,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    private async System.Threading.Tasks.Task HandleAuthCallbackAsync(string url)
+    private async Task HandleAuthCallbackAsync(string url)
     {
         await Auth.HandleCallbackUrlAsync(url).ConfigureAwait(false);
         if (Auth.IsSignedIn)
@@ -222,7 +221,7 @@ public partial class App : System.Windows.Application
                 EvaluateGateAndShow();
                 // Defer any long-running initialisation off the dispatcher so the
                 // gating UI becomes responsive immediately.
-                _ = System.Threading.Tasks.Task.Run(InitialiseSignedInBackgroundAsync);
+                _ = Task.Run(InitialiseSignedInBackgroundAsync);
             }
             else
             {
@@ -384,7 +383,7 @@ public partial class App : System.Windows.Application
     /// "Verificar atualizações" tray entry. Checks for an update on demand and always asks for
     /// confirmation before applying it. A second click while a check is in flight is ignored.
     /// </summary>
-    private async System.Threading.Tasks.Task HandleCheckForUpdatesAsync()
+    private async Task HandleCheckForUpdatesAsync()
     {
         if (_manualUpdateCheckBusy) return;
         var service = _updateService;

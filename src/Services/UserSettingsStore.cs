@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Win32;
+using Tormetec.App.Tray;
 
 namespace Tormetec.App.Services;
 
@@ -16,7 +17,7 @@ internal static class UserSettingsStore
 
     public static event Action? TrayIconStyleChanged;
 
-    public static global::Tormetec.App.Tray.TrayIconStyle GetTrayIconStyle()
+    public static TrayIconStyle GetTrayIconStyle()
     {
         try
         {
@@ -24,7 +25,7 @@ internal static class UserSettingsStore
             var raw = key?.GetValue(TrayIconStyleValue) as string;
             // Unknown or renamed enum names in the registry fall through to Default rather than
             // throwing; matching ignores case.
-            if (raw is not null && Enum.TryParse<global::Tormetec.App.Tray.TrayIconStyle>(raw, ignoreCase: true, out var style))
+            if (raw is not null && Enum.TryParse<TrayIconStyle>(raw, ignoreCase: true, out var style))
             {
                 return style;
             }
@@ -33,10 +34,10 @@ internal static class UserSettingsStore
         {
             // Registry read failures are non-fatal.
         }
-        return global::Tormetec.App.Tray.TrayIconStyle.Default;
+        return TrayIconStyle.Default;
     }
 
-    public static void SetTrayIconStyle(global::Tormetec.App.Tray.TrayIconStyle style)
+    public static void SetTrayIconStyle(TrayIconStyle style)
     {
         // Skipping an unchanged value avoids a registry write and a spurious TrayIconStyleChanged
         // event.
@@ -106,7 +107,7 @@ internal static class UserSettingsStore
     private static string NormalizeToFirstGrapheme(string raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return string.Empty;
-        var enumerator = System.Globalization.StringInfo.GetTextElementEnumerator(raw);
+        var enumerator = StringInfo.GetTextElementEnumerator(raw);
         return enumerator.MoveNext() ? (string)enumerator.Current : string.Empty;
     }
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows;
+using Tormetec.App.Resources;
 using Tormetec.App.Services.Protection;
 
 namespace Tormetec.App.Views;
@@ -37,7 +38,7 @@ internal partial class BypassConfirmationWindow : Window
                     "Identificamos o seguinte: {0}\r\n\r\n" +
                     "Para manter sua jornada honesta, alterações como essa zeram seu streak. " +
                     "Se foi um falso alarme (uma atualização do sistema, por exemplo), você pode cancelar.",
-                    Tormetec.App.Resources.BypassReasonStrings.Localize(_reason));
+                    BypassReasonStrings.Localize(_reason));
                 PrimaryButton.Content = "Continuar";
                 // FindResource throws if the style key cannot be resolved from this window's
                 // resources.
@@ -81,7 +82,7 @@ internal partial class BypassConfirmationWindow : Window
         // Routed through the dispatcher (Background priority leaves the current
         // message pump free to finish processing this click event before we close)
         // so we are not mutating the window from within its own click handler.
-        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(() =>
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
         {
             // Setting DialogResult requires that the window was opened with ShowDialog.
             DialogResult = true;

@@ -14,16 +14,16 @@ namespace Tormetec.App.Services.Protection;
 internal sealed class BypassCoordinator
 {
     private readonly Application _app;
-    private readonly System.Func<ProtectionSyncService?> _syncProvider;
+    private readonly Func<ProtectionSyncService?> _syncProvider;
     private bool _modalOpen;
     private bool _liveMonitorsActive;
 
-    public event System.Action? ProtectionDeactivated;
+    public event Action? ProtectionDeactivated;
 
     private readonly HeartbeatService _heartbeat = new();
     private readonly ProtectionMonitor _monitor = new();
 
-    public BypassCoordinator(Application app, System.Func<ProtectionSyncService?> syncProvider)
+    public BypassCoordinator(Application app, Func<ProtectionSyncService?> syncProvider)
     {
         _app = app;
         _syncProvider = syncProvider;
