@@ -18,12 +18,6 @@ namespace Tormetec.App.Views
     /// </summary>
     public partial class PremiumRequiredWindow : Window
     {
-        /// <summary>
-        /// Unused in the code shown; all texts are literal pt-BR strings.
-        /// </summary>
-        private static readonly System.Globalization.CultureInfo PtBR =
-            System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
-
         public PremiumRequiredWindow()
         {
             InitializeComponent();
@@ -49,7 +43,7 @@ namespace Tormetec.App.Views
         private AuthService Auth =>
             ((App)Application.Current).Auth;
 
-        private ProtectionSyncService Sync =>
+        private ProtectionSyncService? Sync =>
             ((App)Application.Current).Sync;
 
         /// <summary>

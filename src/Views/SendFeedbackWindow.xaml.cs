@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Tormetec.App.Services.Firestore;
@@ -14,8 +13,7 @@ namespace Tormetec.App.Views
     /// </summary>
     public partial class SendFeedbackWindow : Window
     {
-        private static readonly CultureInfo PtBR = CultureInfo.GetCultureInfo("pt-BR");
-        private static UserSuggestionService Service => ((App)Application.Current).Suggestions;
+        private static UserSuggestionService? Service => ((App)Application.Current).Suggestions;
 
         private bool _submitting;
 
