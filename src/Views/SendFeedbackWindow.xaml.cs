@@ -57,8 +57,8 @@ namespace Tormetec.App.Views
 
             // Whitespace-only input counts as empty and is rejected before any service call; the
             // trimmed text is what gets sent.
-            var raw = SuggestionInput.Text?.Trim() ?? "";
-            if (raw.Length == 0)
+            var trimmed = SuggestionInput.Text?.Trim() ?? "";
+            if (trimmed.Length == 0)
             {
                 ShowError("Escreva sua sugestão antes de enviar.");
                 return;
@@ -81,7 +81,7 @@ namespace Tormetec.App.Views
                     return;
                 }
 
-                var result = await svc.SubmitAsync(raw).ConfigureAwait(true);
+                var result = await svc.SubmitAsync(trimmed).ConfigureAwait(true);
                 // Result values outside these three cases leave the form unchanged, with no error
                 // and no thank-you.
                 switch (result)
